@@ -56,7 +56,7 @@ namespace CertGoogleDrive
             }
             catch (Exception)
             {
-                // Any failure still falls through to restarting the client.
+                // A failure after the client was closed still falls through to restarting it.
                 message = "כישלון";
             }
             //Reopen google drive
@@ -76,14 +76,18 @@ namespace CertGoogleDrive
             {
                 try
                 {
-                    // The path is read before Kill; if MainModule throws, that process is neither
-                    // killed nor restarted.
+                    // The path is read before Kill; if MainModule or Kill throws while the process
+                    // still runs, the client keeps its old certificates, so the run fails.
                     string path = current.MainModule.FileName;
                     current.Kill();
                     path2DriveApp = path;
                 }
                 catch (Exception)
                 {
+                    if (!current.HasExited)
+                    {
+                        throw;
+                    }
                 }
             }
             // Null when no process was killed, so nothing is restarted.
